@@ -16,7 +16,7 @@ namespace AlacrityPCcontrol
     class CloseProgramObject
     {
         public System.Diagnostics.Process pro;
-        public System.Threading.AutoResetEvent are;
+        public System.Threading.ManualResetEvent are;
         public AlacrityShared.ProgramEntry pe;
         public UInt32 maxtime;
         public System.Diagnostics.ProcessStartInfo psi;
@@ -1491,6 +1491,7 @@ namespace AlacrityPCcontrol
                 {
                     LogWarning("Exception caught when starting service " + se.DisplayName + " : " + e.Message);
                 }
+                i++;
             }
         }
 
@@ -1707,7 +1708,7 @@ namespace AlacrityPCcontrol
                                             CloseProgramObject cpo = new CloseProgramObject();
                                             cpo.pro = pcess;
                                             cpo.psi = pcess.StartInfo;
-                                            cpo.are = new AutoResetEvent(false);
+                                            cpo.are = new ManualResetEvent(false);
                                             cpo.pe = pe;
                                             // Arguments are taken from StartInfo of a process this
                                             // tool did not start, and they replace the profile's
@@ -1743,9 +1744,8 @@ namespace AlacrityPCcontrol
                 }
 
                 // Built from the whole programs_list, which also holds entries from an earlier
-                // ShutdownPrograms call (parent then own profile). Their events were already set
-                // and are AutoResetEvents, so a fresh WaitAll on them can block until reset state
-                // allows it; order of calls matters here.
+                // ShutdownPrograms call (parent then own profile). Their events stay set, so a
+                // fresh WaitAll on them returns at once.
                 WaitHandle[] handles = new WaitHandle[programs_list.Count];
                 int j = 0;
                 foreach (CloseProgramObject cpo in programs_list)

@@ -384,7 +384,7 @@ namespace AlacrityShared
                 ENUM_SERVICE_STATUS ess;
                 // Walks the returned array of fixed-size records by advancing the address by the
                 // record size each time.
-                int ind = buffer.ToInt32();
+                long ind = buffer.ToInt64();
                 for (int i = 0; i < numReturned; i++)
                 {
                     ess = (ENUM_SERVICE_STATUS)Marshal.PtrToStructure(new IntPtr(ind), typeof(ENUM_SERVICE_STATUS));
