@@ -66,13 +66,16 @@ namespace AlacrityTests
 
         /// <summary>
         /// Runs the program on a profile as a user does, through the stand-in's launcher; the
-        /// program's output goes to Output and the log file it wrote is returned.
+        /// program's output goes to Output and the log file it wrote is returned. A prefix (shell
+        /// commands that start programs first) runs with the program in a process namespace of
+        /// its own, where the program is the first process and sees nothing outside it.
         /// </summary>
-        public string Run(string profile, string input = "")
+        public string Run(string profile, string input = "", string prefix = "")
         {
             string output = Path.Combine(Home, "output.txt");
-            ProcessStartInfo psi = new ProcessStartInfo("/bin/sh",
-                "-c 'exec mono \"$0\" $1 > \"$2\" 2>&1' " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WindowsHost.exe") + " '" + profile + "' " + output)
+            string shell = "-c '" + prefix + "exec mono \"$0\" $1 > \"$2\" 2>&1' "
+                + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WindowsHost.exe") + " '" + profile + "' " + output;
+            ProcessStartInfo psi = new ProcessStartInfo(prefix == "" ? "/bin/sh" : "unshare", (prefix == "" ? "" : "--pid --fork --mount-proc /bin/sh ") + shell)
             { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = Home };
             psi.EnvironmentVariables["HOME"] = Home;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");

@@ -75,6 +75,22 @@ namespace AlacrityTests
         }
 
         [Fact]
+        public void AutoRestartProgramsClosesEveryLocalProgramAndRestartsThemAll()
+        {
+            using (Machine m = new Machine())
+            {
+                string a = m.Copy("/bin/sleep"), b = m.Copy("/bin/sleep");
+                m.Profile("R.profile", "<Profile Name=\"R\"><Options AutoRestartPrograms=\"True\" ProgramTerminationTimeToWait=\"2\" /></Profile>");
+
+                string log = m.Run("R.profile", "", a + " 100 & " + b + " 100 & sleep 1; ");
+
+                foreach (string path in new[] { a, b })
+                    InOrder(log, "AutoShutdown Programs is set, shutting down all programs", "Program: " + Name(path) + " ID: ",
+                        "Action = Stop Then Restart", "Restarting programs marked for Restart", "Program " + path + " has started.");
+            }
+        }
+
+        [Fact]
         public void StopsServicesAfterTheirDependentsAndRestartsThemDependenciesFirst()
         {
             using (Machine m = new Machine())
