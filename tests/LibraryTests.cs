@@ -84,6 +84,11 @@ namespace AlacrityTests
                 (a.Type, a.ProcessPriorityAsString, a.WindowStyleAsString, a.AffinityAsString));
             a.Affinity = 255;
             Assert.Equal("All", a.AffinityAsString);
+            a.Affinity = 16;
+            Assert.Equal("", a.AffinityAsString);
+
+            a.WindowStyleAsString = "Hidden";
+            Assert.Equal(ProcessWindowStyle.Hidden, new AutoStartEntry(a).WindowStyle);
         }
 
         [Fact]

@@ -56,12 +56,12 @@ namespace AlacrityTests
 
         public static string Name(string path) => Path.GetFileNameWithoutExtension(path);
 
-        public void Registry(string key, string name, string value)
+        public void Registry(string key, string name, string value, string type = "string")
         {
             string folder = Path.Combine(Home, ".mono", "registry", "CurrentUser", key);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "values.xml"),
-                "<values><value name=\"" + name + "\" type=\"string\">" + value + "</value></values>");
+                "<values><value name=\"" + name + "\" type=\"" + type + "\">" + value + "</value></values>");
         }
 
         /// <summary>

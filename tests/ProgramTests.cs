@@ -56,10 +56,12 @@ namespace AlacrityTests
             using (Machine m = new Machine())
             {
                 string stop = m.Copy("/bin/sleep"), restart = m.Copy("/bin/cat"), absent = m.Copy("/bin/sleep");
-                int stopped = m.Start(stop, "100"), restarted = m.Start(restart, "");
-                m.Profile("P.profile", "<Profile Name=\"P\"><Options ProgramTerminationTimeToWait=\"2\" /><Programs>"
+                int restarted = m.Start(restart, "");
+                for (int k = 0; k < 65; k++)
+                    m.Start(stop, "100");
+                m.Profile("P.profile", "<Profile Name=\"P\"><Options AutoRestartPrograms=\"Default\" ProgramTerminationTimeToWait=\"2\" /><Programs>"
                     + "<Program Name=\"" + Name(stop) + "\" FullPath=\"" + stop + "\" Action=\"Stop\" />"
-                    + "<Program Name=\"" + Name(restart) + "\" FullPath=\"" + restart + "\" Action=\"Stop Then Restart\" />"
+                    + "<Program Name=\"" + Name(restart) + "\" FullPath=\"" + restart + "\" Action=\"Stop Then Restart\" Arguments=\"-u\" />"
                     + "<Program Name=\"" + Name(absent) + "\" FullPath=\"" + absent + "\" Action=\"Stop\" /></Programs></Profile>");
 
                 string log = m.Run("P.profile");
@@ -69,8 +71,9 @@ namespace AlacrityTests
                 int[] now = Alive(restart);
                 Assert.Single(now);
                 Assert.NotEqual(restarted, now[0]);
+                Assert.EndsWith("\0-u\0", File.ReadAllText("/proc/" + now[0] + "/cmdline"));
                 InOrder(log, "Program " + Name(restart) + " ID " + restarted + " has been stopped.", "Restarting programs marked for Restart",
-                    "Program " + restart + " has started.");
+                    "Program " + restart + "-u has started.");
             }
         }
 
@@ -155,6 +158,10 @@ namespace AlacrityTests
                     Assert.DoesNotContain(old_shell, now);
                 }
                 Assert.Contains(wallpaper, File.ReadAllText(Path.Combine(m.Home, ".mono/registry/CurrentUser/control panel/desktop/values.xml")));
+
+                m.Registry("software/microsoft/windows nt/currentversion/winlogon", "Shell", "1", "int");
+                m.Run("D.profile");
+                InOrder(m.Output, "Exception attempting to read User Shell", "Restarting Desktop Shell", "Restarting Sidebar");
             }
         }
 

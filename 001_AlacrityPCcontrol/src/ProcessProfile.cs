@@ -1141,9 +1141,8 @@ namespace AlacrityPCcontrol
             
             LogInfo("Restarting Desktop Shell");
 
-            // UserShell stays null if reading it failed, so this test passes and Process.Start is
-            // called with null.
-            if (UserShell != "")
+            // UserShell stays null if reading it failed; then there is no shell to start.
+            if (!string.IsNullOrEmpty(UserShell))
                 System.Diagnostics.Process.Start(UserShell);
 
             //set Auto Restart Shell back
@@ -1154,7 +1153,7 @@ namespace AlacrityPCcontrol
                     RegistryKey key;
                     key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", true);
                     key.SetValue("AutoRestartShell", AutoRestartShell);
-
+                    key.Close();
                 }
                 catch (Exception e)
                 {
@@ -1634,7 +1633,7 @@ namespace AlacrityPCcontrol
             //load only specified programs
             if (p.AutoRestartPrograms == ProfileBoolean.False ||
                     (p.AutoRestartPrograms == ProfileBoolean.Default && 
-                    parent_p.AutoRestartPrograms == ProfileBoolean.False))
+                    (parent_p == null || parent_p.AutoRestartPrograms == ProfileBoolean.False)))
             {
                 p.Load_Profile_Programs();
             }
@@ -1710,11 +1709,12 @@ namespace AlacrityPCcontrol
                                             cpo.psi = pcess.StartInfo;
                                             cpo.are = new ManualResetEvent(false);
                                             cpo.pe = pe;
-                                            // Arguments are taken from StartInfo of a process this
-                                            // tool did not start, and they replace the profile's
-                                            // values on the shared ProgramEntry used for the
-                                            // restart.
-                                            cpo.pe.Arguments = pcess.StartInfo.Arguments;
+                                            // Arguments the profile gives are kept for the restart;
+                                            // only an entry without them takes the StartInfo
+                                            // arguments, empty for a process this tool did not
+                                            // start.
+                                            if (string.IsNullOrEmpty(cpo.pe.Arguments))
+                                                cpo.pe.Arguments = pcess.StartInfo.Arguments;
                                             // ProgramTerminationTimeToWait is in seconds; 5 gives
                                             // maxtime 5000 ms for the close-window wait in
                                             // CloseProgram.
@@ -1757,8 +1757,10 @@ namespace AlacrityPCcontrol
                 if (handles.Length >= 1)
                 {
                     // Waits until every queued CloseProgram callback has signalled, which its
-                    // finally block guarantees even on error or early return.
-                    WaitHandle.WaitAll(handles);
+                    // finally block guarantees even on error or early return. One handle at a
+                    // time, since WaitAll takes at most 64 and a program may run more processes.
+                    foreach (WaitHandle handle in handles)
+                        handle.WaitOne();
                 }
             }
         }

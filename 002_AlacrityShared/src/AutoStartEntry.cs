@@ -200,7 +200,7 @@ namespace AlacrityShared
 
 					// Drops a trailing separator left when CPU0 is not set, so mask 6 gives
 					// "CPU2|CPU1".
-					if (s.Substring(s.Length-1,1)=="|")
+					if (s.EndsWith("|"))
 						s=s.Substring(0,s.Length-1);
 
 					return s;
@@ -253,9 +253,6 @@ namespace AlacrityShared
 			}
 		}
 
-		/// <summary>
-		/// The copy does not include the window style, which falls back to its default.
-		/// </summary>
 		public AutoStartEntry(AutoStartEntry m_ase)
 		{
 			type=m_ase.type;
@@ -265,6 +262,7 @@ namespace AlacrityShared
 			cmd_args=m_ase.cmd_args;
 			process_priority=m_ase.process_priority;
 			affinity=m_ase.affinity;
+			process_window_style=m_ase.process_window_style;
 		}
 		public AutoStartEntry(string m_type, string m_path,int m_delay,int m_priority,
 			string m_args,string m_process_priority,int m_affinity)

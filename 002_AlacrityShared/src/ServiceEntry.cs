@@ -196,7 +196,7 @@ namespace AlacrityShared
                 }
 
                 serviceHandle = Win32.OpenService(SCMHandle,m_name,
-                    Win32.SERVICE_QUERY_STATUS | Win32.SERVICE_QUERY_CONFIG | Win32.SERVICE_ENUMERATE_DEPENDENTS | Win32.SERVICE_STOP); 
+                    Win32.SERVICE_QUERY_STATUS | Win32.SERVICE_QUERY_CONFIG | Win32.SERVICE_ENUMERATE_DEPENDENTS); 
                 if (serviceHandle == IntPtr.Zero)
                 {
                     throw new InvalidOperationException("Error opening service - error " + Marshal.GetLastWin32Error());
@@ -343,7 +343,7 @@ namespace AlacrityShared
             finally
             {
                 if (serviceHandle!=IntPtr.Zero)
-                    Win32.CloseHandle(serviceHandle);
+                    Win32.CloseServiceHandle(serviceHandle);
                 if (SCMHandle!=IntPtr.Zero)
                     Win32.CloseServiceHandle(SCMHandle);
             }  
@@ -391,6 +391,7 @@ namespace AlacrityShared
                     service_dependents.Add(ess);
                     ind += ENUM_SERVICE_STATUS.SizeOf;
                 }
+                Marshal.FreeHGlobal(buffer);
 
             }
 
@@ -423,13 +424,14 @@ namespace AlacrityShared
                 service_dependents = new ArrayList();
 
                 ENUM_SERVICE_STATUS ess;
-                int ind = buffer.ToInt32();
+                long ind = buffer.ToInt64();
                 for (int i = 0; i < numReturned; i++)
                 {
                     ess = (ENUM_SERVICE_STATUS)Marshal.PtrToStructure(new IntPtr(ind), typeof(ENUM_SERVICE_STATUS));
                     service_dependents.Add(ess);
                     ind += ENUM_SERVICE_STATUS.SizeOf;
                 }
+                Marshal.FreeHGlobal(buffer);
 
             }
 
@@ -529,7 +531,7 @@ namespace AlacrityShared
             finally
             {
                 if( serviceHandle != IntPtr.Zero )
-                    Win32.CloseHandle( serviceHandle );
+                    Win32.CloseServiceHandle( serviceHandle );
                 if (SCMHandle!=IntPtr.Zero)
                     Win32.CloseServiceHandle(SCMHandle);
             }  
@@ -645,7 +647,7 @@ namespace AlacrityShared
             finally
             {
                 if( serviceHandle != IntPtr.Zero )
-                    Win32.CloseHandle( serviceHandle );
+                    Win32.CloseServiceHandle( serviceHandle );
                 if (SCMHandle!=IntPtr.Zero)
                     Win32.CloseServiceHandle(SCMHandle);
             }  
