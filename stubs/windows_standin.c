@@ -52,7 +52,7 @@ typedef struct
 	char *name, *display, *state, *start, *deps, *description;
 } service;
 
-/* A service handle: the magic tells it from the other handles CloseHandle is given. */
+/* A service handle: the magic tells it from the manager handle, which CloseServiceHandle is also given. */
 typedef struct
 {
 	uint32_t magic;
@@ -269,9 +269,10 @@ int CloseServiceHandle(void *h)
 	return 1;
 }
 
+/* Only the process token, which holds nothing, is closed with it. */
 int CloseHandle(void *h)
 {
-	return CloseServiceHandle(h);
+	return 1;
 }
 
 int QueryServiceStatus(void *h, SERVICE_STATUS *status)

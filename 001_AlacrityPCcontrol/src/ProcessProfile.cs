@@ -1744,8 +1744,8 @@ namespace AlacrityPCcontrol
                 }
 
                 // Built from the whole programs_list, which also holds entries from an earlier
-                // ShutdownPrograms call (parent then own profile). Their events stay set, so a
-                // fresh WaitAll on them returns at once.
+                // ShutdownPrograms call (parent then own profile). Their events stay set, so
+                // waiting on them again returns at once.
                 WaitHandle[] handles = new WaitHandle[programs_list.Count];
                 int j = 0;
                 foreach (CloseProgramObject cpo in programs_list)
