@@ -16,7 +16,7 @@ namespace AlacrityPCcontrol
     class CloseProgramObject
     {
         public System.Diagnostics.Process pro;
-        public System.Threading.ManualResetEvent are;
+        public System.Threading.ManualResetEvent done;
         public AlacrityShared.ProgramEntry pe;
         public UInt32 maxtime;
         public System.Diagnostics.ProcessStartInfo psi;
@@ -179,7 +179,7 @@ namespace AlacrityPCcontrol
 
             // Runs after programs are closed but before services stop, since it needs RPC and Task
             // Scheduler, which a profile may stop.
-            ForceIdleTasksToExcute();
+            ForceIdleTasksToExecute();
 
             if (parent_p != null)
             {
@@ -387,7 +387,7 @@ namespace AlacrityPCcontrol
             }
         }
 
-        private void ForceIdleTasksToExcute()
+        private void ForceIdleTasksToExecute()
         {
             //get latest
             if (p.ForceIdleTasksToExecute != ProfileBoolean.True)
@@ -1498,7 +1498,7 @@ namespace AlacrityPCcontrol
         private static void CloseProgram(object state)
         {
             // Runs on a pool thread. It must always reach the finally block, because
-            // ShutdownPrograms waits on cpo.are with no timeout.
+            // ShutdownPrograms waits on cpo.done with no timeout.
             CloseProgramObject cpo = (CloseProgramObject)state;
             Process pro = cpo.pro;
             try
@@ -1620,7 +1620,7 @@ namespace AlacrityPCcontrol
             finally 
             {
                 //fire our object
-                cpo.are.Set();
+                cpo.done.Set();
             }
         }
 
@@ -1707,7 +1707,7 @@ namespace AlacrityPCcontrol
                                             CloseProgramObject cpo = new CloseProgramObject();
                                             cpo.pro = pcess;
                                             cpo.psi = pcess.StartInfo;
-                                            cpo.are = new ManualResetEvent(false);
+                                            cpo.done = new ManualResetEvent(false);
                                             cpo.pe = pe;
                                             // Arguments the profile gives are kept for the restart;
                                             // only an entry without them takes the StartInfo
@@ -1750,7 +1750,7 @@ namespace AlacrityPCcontrol
                 int j = 0;
                 foreach (CloseProgramObject cpo in programs_list)
                 {
-                    handles[j] = cpo.are;
+                    handles[j] = cpo.done;
                     j++;
                 }
 
