@@ -948,7 +948,6 @@ namespace AlacrityPCcontrol
                         //remove references in reverse order allocated
                         for (int x = pages.Count - 1; x >= 0; x--)
                         {
-                            Byte[] block = (Byte[])pages[x];
                             // Each RemoveMemoryPressure matches the AddMemoryPressure made for
                             // that block.
                             GC.RemoveMemoryPressure((long)BLOCKSIZE);
@@ -1355,11 +1354,7 @@ namespace AlacrityPCcontrol
                 //stop dependent services
                 if (se.Dependents_ServiceName != "")
                 {
-                    string l = se.Dependents_ServiceName;
-                    
-                    char c = ',';
-                    
-                    string[] services = l.Split(new char[] { c }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] services = se.Dependents_ServiceName.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     for (int i = 0; i < services.Length; i++)
                     {

@@ -109,7 +109,7 @@ namespace AlacrityShared
                     dep_string += (string)service_dependencies[i];
                     dep_string += " ";
                 }
-                return dep_string.TrimEnd(new Char[] { });
+                return dep_string.TrimEnd();
             }
         }
         /// <summary>
@@ -322,18 +322,16 @@ namespace AlacrityShared
                 service_description = service_descr_object.lpDescription;
 
                 GetDependentServices(serviceHandle);
-                bool bIsExcluded=false;
                 // Names in the exclusion list are lower case, so the service name is lowered
                 // before comparing.
                 foreach(string s in ExcludedServices)
                 {
                     if(m_name.ToLower()==s)
                     {
-                        bIsExcluded=true;
+                        bExcluded=true;
                         break;
                     }
                 }
-                bExcluded = bIsExcluded;
 
             }
             catch( Exception exs )
