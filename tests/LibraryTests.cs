@@ -8,8 +8,8 @@ using Xunit;
 namespace AlacrityTests
 {
     /// <summary>
-    /// Jobs 11 to 14: the library's public calls, in this process, over the stand-in for
-    /// Windows and a profile folder of the test's own.
+    /// The library's public calls, in this process, over the stand-in for Windows and a profile
+    /// folder of the test's own.
     /// </summary>
     public class LibraryTests : IDisposable
     {

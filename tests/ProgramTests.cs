@@ -6,8 +6,7 @@ using static AlacrityTests.Machine;
 namespace AlacrityTests
 {
     /// <summary>
-    /// Jobs 1 to 10: the program run on profiles as a user runs it, through the stand-in for
-    /// Windows.
+    /// The program run on profiles as a user runs it, through the stand-in for Windows.
     /// </summary>
     public class ProgramTests
     {
