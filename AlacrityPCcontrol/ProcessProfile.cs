@@ -1244,21 +1244,20 @@ namespace AlacrityPCcontrol
                         ProcessStartInfo psi = new ProcessStartInfo(cpo.pe.FullPath, cpo.pe.Arguments);
                         psi.WorkingDirectory = Path.GetDirectoryName(cpo.pe.FullPath);
 
-                        // showCmd holds the window state saved before the program closed: 0
-                        // Hidden, 1 Normal, 2 Minimized, 3 Maximized; other values, including 255
-                        // for no main window, give Hidden.
-                        switch (cpo.showCmd)
+                        // showCmd holds the window state saved before the program closed; other
+                        // values, including 255 for no main window, give Hidden.
+                        switch ((ShowCmd)cpo.showCmd)
                         {
-                            case 0:
+                            case ShowCmd.SW_HIDE:
                                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                                 break;
-                            case 1:
+                            case ShowCmd.SW_SHOWNORMAL:
                                 psi.WindowStyle = ProcessWindowStyle.Normal;
                                 break;
-                            case 2:
+                            case ShowCmd.SW_SHOWMINIMIZED:
                                 psi.WindowStyle = ProcessWindowStyle.Minimized;
                                 break;
-                            case 3:
+                            case ShowCmd.SW_SHOWMAXIMIZED:
                                 psi.WindowStyle = ProcessWindowStyle.Maximized;
                                 break;
                             default:
